@@ -1,0 +1,18 @@
+using System.Security.Cryptography.X509Certificates;
+
+namespace MIScanClient
+{
+    internal static class SvcMethods
+    {
+        public const int SSLPort = 8035;
+        public const int NoSSLPort = 8035;
+
+        public const string landing = "/miscan";
+        public const string info = "/miscan/info";
+        public const string capture = "/miscan/capture";
+        public const string getimage = "/miscan/getimage";
+        public const string uninit = "/miscan/uninit";
+
+        public static X509Certificate sslCert = null;
+    }
+}
