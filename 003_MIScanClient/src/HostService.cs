@@ -1,7 +1,6 @@
 namespace MIScanClient
 {
     using System;
-    using MantraBio;
     using System.Web;
     using System.IO;
     using System.Net;

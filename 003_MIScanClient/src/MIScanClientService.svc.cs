@@ -19,7 +19,6 @@ namespace MIScanClient
     using System.Management;
     using System.Web;
     using System.Resources;
-    using MantraBio;
     using System.Web.UI.WebControls;
     using System.Web.UI;
 

@@ -378,12 +378,12 @@ namespace MIScanClient
             String strinfo = "";
             string Error = "";
             GetConnectedDeviceList(ref Error);
-            if (dvcStatus == DEVICE_DETECTION_EVENT.DEVICE_INSERTED)
+            if (dvcStatus == DEVICE_DETECTION_EVENT.EVENT_CONNECTED)
             {
                 strinfo = "ATTACHED";
             }
 
-            if (dvcStatus == DEVICE_DETECTION_EVENT.DEVICE_REMOVED)
+            if (dvcStatus == DEVICE_DETECTION_EVENT.EVENT_DISCONNECTED)
             {
                 strinfo = "DETACHED";
             }

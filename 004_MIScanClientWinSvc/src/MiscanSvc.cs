@@ -19,6 +19,7 @@ namespace MIScanClientWinSvc
         static wyDay.Controls.AutomaticUpdaterBackend auBackend;
         static Uri baseAddress;
         System.Windows.Forms.Timer timer;
+        System.Threading.Timer updateTimer;
         String AlertExeName = "MIScanCaptureUtil";
 
         string uri = "https://localhost:8035/miscan";
@@ -42,6 +43,16 @@ namespace MIScanClientWinSvc
                 // thread below is created.
                 Thread.Sleep(5000);
                 HostService.WriteLog("OnStart");
+
+                auBackend = new wyDay.Controls.AutomaticUpdaterBackend();
+                auBackend.ReadyToBeInstalled += auBackend_ReadyToBeInstalled;
+                auBackend.UpdateFailed += auBackend_UpdateFailed;
+                auBackend.UpToDate += auBackend_UpToDate;
+                auBackend.UpdateSuccessful += auBackend_UpdateSuccessful;
+                auBackend.CheckingFailed += auBackend_CheckingFailed;
+                auBackend.DownloadingOrExtractingFailed += auBackend_DownloadingOrExtractingFailed;
+                // Checks at once, then once a day.
+                updateTimer = new System.Threading.Timer(CheckForUpdate, null, TimeSpan.Zero, TimeSpan.FromDays(1));
             }
             catch { }
 
