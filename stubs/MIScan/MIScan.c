@@ -318,13 +318,28 @@ static void keep_image(const unsigned char *frame, int len)
     pthread_mutex_unlock(&lock);
 }
 
+/* Reads a frame, measures it and shows it to preview; 0 when there is no usable frame. */
+static int preview_frame(unsigned char *frame, PREVIEW_CALLBACK preview, IMAGE_QUALITY *q)
+{
+    IMAGE_DATA data;
+    BMP bmp;
+    int len = read_frame(frame, &bmp);
+
+    if (len == 0)
+        return 0;
+    *q = measure(&bmp);
+    data.BitmapImage = frame;
+    data.BitmapImageLen = len;
+    if (preview != NULL)
+        preview(ERR_SUCCESS, q, &data);
+    return len;
+}
+
 int32_t BRIRATEC_Auth_AutoCapture(int32_t timeout, int32_t *quality, PREVIEW_CALLBACK preview, IMAGE_DATA *image)
 {
     unsigned char *frame;
     long deadline = now_ms() + timeout;
-    IMAGE_DATA data;
     IMAGE_QUALITY q;
-    BMP bmp;
     int len;
 
     if (quality == NULL || image == NULL || image->BitmapImage == NULL)
@@ -334,7 +349,7 @@ int32_t BRIRATEC_Auth_AutoCapture(int32_t timeout, int32_t *quality, PREVIEW_CAL
     if (!initialized)
         return fail(ERR_NOT_INITIALIZED, "AutoCapture");
     frame = malloc(FRAME_SIZE + 1);
-    while ((len = read_frame(frame, &bmp)) == 0)
+    while ((len = preview_frame(frame, preview, &q)) == 0)
     {
         if (now_ms() >= deadline)
         {
@@ -343,11 +358,6 @@ int32_t BRIRATEC_Auth_AutoCapture(int32_t timeout, int32_t *quality, PREVIEW_CAL
         }
         sleep_ms(POLL_MS);
     }
-    q = measure(&bmp);
-    data.BitmapImage = frame;
-    data.BitmapImageLen = len;
-    if (preview != NULL)
-        preview(ERR_SUCCESS, &q, &data);
     memcpy(image->BitmapImage, frame, len);
     image->BitmapImageLen = len;
     *quality = q.Quality;
@@ -362,22 +372,16 @@ static void *capture_loop(void *arg)
     CAPTURE *c = arg;
     unsigned char *frame = malloc(FRAME_SIZE + 1);
     long deadline = now_ms() + c->timeout;
-    IMAGE_DATA data = {NULL, 0};
-    IMAGE_QUALITY q = {0, 0, 0, 0};
-    BMP bmp;
+    IMAGE_QUALITY q;
     int len;
 
     while (!c->stop)
     {
-        if ((len = read_frame(frame, &bmp)) > 0)
+        if ((len = preview_frame(frame, c->preview, &q)) > 0)
         {
-            q = measure(&bmp);
-            data.BitmapImage = frame;
-            data.BitmapImageLen = len;
-            if (c->preview != NULL)
-                c->preview(ERR_SUCCESS, &q, &data);
             if (q.Quality >= c->quality && !c->stop)
             {
+                IMAGE_DATA data = {frame, len};
                 keep_image(frame, len);
                 c->complete(ERR_SUCCESS, &q, &data);
                 break;
