@@ -18,7 +18,7 @@ namespace MIScanClientWinSvc
     {
         static wyDay.Controls.AutomaticUpdaterBackend auBackend;
         static Uri baseAddress;
-        System.Windows.Forms.Timer timer;
+        System.Threading.Timer timer;
         System.Threading.Timer updateTimer;
         String AlertExeName = "MIScanCaptureUtil";
 
@@ -67,11 +67,9 @@ namespace MIScanClientWinSvc
                     // interval for the first tick.
                     Thread thr1 = new Thread(() => timer_Tick(new Object(), new EventArgs()));
                     thr1.Start();
-                    timer = new System.Windows.Forms.Timer();
-                    timer.Tick += new EventHandler(timer_Tick);
-                    // 60000 ms, so one tick a minute.
-                    timer.Interval = 60000;
-                    timer.Start();
+                    // 60000 ms, so one tick a minute. A thread pool timer, as this thread runs no
+                    // message loop for a forms timer.
+                    timer = new System.Threading.Timer(state => timer_Tick(state, EventArgs.Empty), null, 60000, 60000);
 
                     try
                     {

@@ -68,9 +68,9 @@ namespace MIScanClientWinSvc
             this.serviceInstaller1.DisplayName = "MIScan Client Service";
             this.serviceInstaller1.ServiceName = "MIScanClientSvc";
             this.serviceInstaller1.ServicesDependedOn = new string[] {
-                "Network Connections",
-                "Plug And Play",
-                "Remote Procedure Call (RPC)"};
+                "Netman",
+                "PlugPlay",
+                "RpcSs"};
             this.serviceInstaller1.StartType = System.ServiceProcess.ServiceStartMode.Automatic;
             // 
             // MIScanSvcInstaller
