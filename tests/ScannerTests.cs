@@ -1,4 +1,6 @@
+using System;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Threading;
 using MIScan_Csharp;
@@ -77,11 +79,13 @@ namespace Tests
             int previews = 0;
             CaptureData completed = null;
             ManualResetEvent done = new ManualResetEvent(false);
-            miScan.OnPreview += data => Interlocked.Increment(ref previews);
-            miScan.OnCaptureCompleted += data => { completed = data; done.Set(); };
+            // Handlers that throw must not take the native caller, or the process, down.
+            miScan.OnPreview += data => { Interlocked.Increment(ref previews); throw new InvalidOperationException("preview handler"); };
+            miScan.OnCaptureCompleted += data => { completed = data; done.Set(); throw new InvalidOperationException("completion handler"); };
 
             Assert.Equal(0, miScan.StartCapture(5000, 10));
             Assert.True(done.WaitOne(10000));
+            Thread.Sleep(500);
 
             Assert.True(previews > 0);
             Assert.Equal(0, completed.ErrorCode);
@@ -90,6 +94,12 @@ namespace Tests
             Assert.Equal(400, completed.X);
             Assert.Equal(260, completed.Y);
             Assert.InRange(completed.R, 43, 47);
+            // The bitmap is still whole once the callback has returned.
+            using (MemoryStream saved = new MemoryStream())
+            {
+                completed.AutoCaptureBitmap.Save(saved, ImageFormat.Bmp);
+                Assert.Equal(new Size(640, 480), Image.FromStream(saved).Size);
+            }
         }
 
         [Fact]

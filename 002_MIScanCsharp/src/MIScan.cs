@@ -116,8 +116,8 @@ namespace MIScan_Csharp
         public Int32 GetSDKVersion(out string Ver)
         {
             Int32 res = -1;
-            // Version buffer is fixed at 20 bytes; the decoded string keeps any trailing zero
-            // bytes the native call leaves.
+            // Version buffer is fixed at 20 bytes; the zero bytes the native call leaves after the
+            // string are trimmed.
             byte[] ver = new byte[20];
 
             try
@@ -125,7 +125,7 @@ namespace MIScan_Csharp
                 res = MIScanNative.GetVersion(ver);
 
                 if (res == 0)
-                    Ver = System.Text.Encoding.Default.GetString(ver);
+                    Ver = System.Text.Encoding.Default.GetString(ver).TrimEnd('\0');
 
                 else
                     Ver = "";
@@ -169,6 +169,7 @@ namespace MIScan_Csharp
                     // successful init.
                     intTemplateLen = StDeviceInfo.Width * StDeviceInfo.Height + 5000;
                     intImageLen = StDeviceInfo.Width * StDeviceInfo.Height + 20000;
+                    deviceInfo = StDeviceInfo;
                 }
             }
             catch (Exception ex)
@@ -514,17 +515,19 @@ namespace MIScan_Csharp
                             // Native image memory is valid only during the callback, so it is
                             // copied into managed memory before decoding.
                             Marshal.Copy(ImageData.BitmapImage, ManagedArray, 0, ImageData.BitmapImageLen);
-                            using (MemoryStream memStream = new MemoryStream(ManagedArray))
-                            {
-                                ObjCaptureData._AutoCaptureBitmap = new Bitmap(memStream);
-                            }
+                            // GDI+ reads the stream for as long as the bitmap lives, so it stays open.
+                            ObjCaptureData._AutoCaptureBitmap = new Bitmap(new MemoryStream(ManagedArray));
 
                             ObjCaptureData._Quality = QltyInfo.Quality;
                             ObjCaptureData._X = QltyInfo.X;
                             ObjCaptureData._Y = QltyInfo.Y;
                             ObjCaptureData._R = QltyInfo.R;
                         }
-                        catch { }
+                        catch (Exception ex)
+                        {
+                            ObjCaptureData._ErrorCode = -1;
+                            WriteLog("MIScan.p_CapturePreviwCallback.image: " + ex.ToString());
+                        }
                         finally
                         {
                             ManagedArray = null;
@@ -543,8 +546,8 @@ namespace MIScan_Csharp
             }
             catch (Exception ex)
             {
+                // Logged only: an exception must not unwind into the native caller.
                 WriteLog("MIScan.p_CapturePreviwCallback: " + ex.ToString());
-                throw new Exception(ex.ToString());
             }
             finally
             {
@@ -576,17 +579,19 @@ namespace MIScan_Csharp
                         try
                         {
                             Marshal.Copy(ImageData.BitmapImage, ManagedArray, 0, ImageData.BitmapImageLen);
-                            using (MemoryStream memStream = new MemoryStream(ManagedArray))
-                            {
-                                ObjCaptureData._AutoCaptureBitmap = new Bitmap(memStream);
-                            }
+                            // GDI+ reads the stream for as long as the bitmap lives, so it stays open.
+                            ObjCaptureData._AutoCaptureBitmap = new Bitmap(new MemoryStream(ManagedArray));
 
                             ObjCaptureData._Quality = QltyInfo.Quality;
                             ObjCaptureData._X = QltyInfo.X;
                             ObjCaptureData._Y = QltyInfo.Y;
                             ObjCaptureData._R = QltyInfo.R;
                         }
-                        catch { }
+                        catch (Exception ex)
+                        {
+                            ObjCaptureData._ErrorCode = -1;
+                            WriteLog("MIScan.p_CaptureCompleteCallBack.image: " + ex.ToString());
+                        }
                         finally
                         {
                             ManagedArray = null;
@@ -604,7 +609,6 @@ namespace MIScan_Csharp
             catch (Exception ex)
             {
                 WriteLog("MIScan.p_CaptureCompleteCallBack: " + ex.ToString());
-                throw new Exception(ex.ToString());
             }
             finally
             {
@@ -665,8 +669,8 @@ namespace MIScan_Csharp
         }
 
         /// <summary>
-        /// Returns the struct created in the constructor; Init fills the caller's copy, not this
-        /// one.
+        /// Returns the device info of the last successful Init; before that, the empty struct created
+        /// in the constructor.
         /// </summary>
         public BRIRATEC_DEVICE_INFO GetDeviceInfo()
         {
