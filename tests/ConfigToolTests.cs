@@ -70,6 +70,23 @@ namespace Tests
             Get<TextBox>("txtCertPassword").Text = password;
         }
 
+        /// <summary>
+        /// The password the service's TLS listener reads for a certificate saved by this tool.
+        /// </summary>
+        static string ServicePhrase()
+        {
+            FieldInfo custom = typeof(HttpsServer).GetField("IsCustomeSSlCert", BindingFlags.Static | BindingFlags.NonPublic);
+            custom.SetValue(null, true);
+            try
+            {
+                return (string)typeof(HttpsServer).GetMethod("GetPhrase", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+            }
+            finally
+            {
+                custom.SetValue(null, false);
+            }
+        }
+
         [Fact]
         public void FormatListSetsTheGroupAndButtons()
         {
@@ -99,7 +116,9 @@ namespace Tests
             Click("btnSaveCert");
 
             Assert.Equal(File.ReadAllBytes(pfx), File.ReadAllBytes(Path.Combine(certFolder, "server.pfx")));
-            Assert.Equal(password, Encoding.Default.GetString(Convert.FromBase64String(File.ReadAllText(Path.Combine(certFolder, "PData.txt")))));
+            // The password is stored encrypted, and the service reads it back.
+            Assert.NotEqual(Convert.ToBase64String(Encoding.Default.GetBytes(password)), File.ReadAllText(Path.Combine(certFolder, "PData.txt")));
+            Assert.Equal(password, ServicePhrase());
             Assert.Equal(resources.GetObject("CEIS1602167783Cer"), File.ReadAllBytes(Path.Combine(certFolder, "server.cer")));
             Assert.Equal(new[] { "Save SSL Cert - MIScan Client Service" }, shown);
 
@@ -137,6 +156,13 @@ namespace Tests
             Assert.Equal(key.ToString().Trim(), found);
             Assert.Equal(((RsaKeyParameters)pair.Private).Modulus, ((RsaKeyParameters)form.ReadAsymmetricKeyParameter(found)).Modulus);
             Assert.Null(section.Invoke(null, new object[] { "-----BEGIN CERTIFICATE-----\nMIIB\n-----END CERTIFICATE-----\n", "PRIVATE KEY" }));
+
+            // A traditional RSA key (BEGIN RSA PRIVATE KEY), in the PEM file or as the key file.
+            StringWriter rsaKey = new StringWriter();
+            new PemWriter(rsaKey).WriteObject(pair.Private);
+            found = (string)section.Invoke(null, new object[] { "-----BEGIN CERTIFICATE-----\nMIIB\n-----END CERTIFICATE-----\n" + rsaKey, "PRIVATE KEY" });
+            Assert.Equal(((RsaKeyParameters)pair.Private).Modulus, ((RsaKeyParameters)form.ReadAsymmetricKeyParameter(found)).Modulus);
+            Assert.True(form.ReadAsymmetricKeyParameter(rsaKey.ToString()).IsPrivate);
         }
     }
 }

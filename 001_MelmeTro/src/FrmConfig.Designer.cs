@@ -121,13 +121,23 @@ namespace MelmeTro
         {
             using (var textReader = new StringReader(KeyStr))
             {
-                return (Org.BouncyCastle.Crypto.AsymmetricKeyParameter)new Org.BouncyCastle.OpenSsl.PemReader(textReader).ReadObject();
+                // A traditional RSA key (BEGIN RSA PRIVATE KEY) reads as a key pair.
+                object key = new Org.BouncyCastle.OpenSsl.PemReader(textReader).ReadObject();
+                if (key is Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair)
+                {
+                    return ((Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair)key).Private;
+                }
+                return (Org.BouncyCastle.Crypto.AsymmetricKeyParameter)key;
             }
         }
 
         private static string GetBytesFromPEM(string pemString, string section)
         {
-            pemString = pemString.Replace("RSA PRIVATE", "PRIVATE");
+            // A traditional RSA key keeps its own label, which its body needs.
+            if (pemString.Contains("-----BEGIN RSA " + section + "-----"))
+            {
+                section = "RSA " + section;
+            }
             var header = String.Format("-----BEGIN {0}-----", section);
             var footer = String.Format("-----END {0}-----", section);
 
@@ -280,7 +290,7 @@ namespace MelmeTro
 
                     if (fbd.ShowDialog() == DialogResult.OK)
                     {
-                        if ("pem,cer,crt,pfx".Contains(fbd.SafeFileName.Split('.').Last().ToLower()))
+                        if (new[] { "pem", "cer", "crt", "pfx" }.Contains(fbd.SafeFileName.Split('.').Last().ToLower()))
                         {
                             lblFileName.Text = fbd.FileName;
                         }
@@ -315,7 +325,7 @@ namespace MelmeTro
                     fbd.ShowReadOnly = true;
                     if (fbd.ShowDialog() == DialogResult.OK)
                     {
-                        if (fbd.SafeFileName.Split('.').Last() == "key")
+                        if (fbd.SafeFileName.Split('.').Last().ToLower() == "key")
                         {
                             lblFileName1.Text = fbd.FileName;
                         }
@@ -420,7 +430,8 @@ namespace MelmeTro
                     if (sslCertPfx != null)
                     {
                         File.WriteAllBytes(GetCertTempPath() + "server.pfx", sslCertPfx);
-                        File.WriteAllText(GetCertTempPath() + "PData.txt", Convert.ToBase64String(Encoding.Default.GetBytes(CertPassword)));
+                        // Encrypted for this machine (DPAPI), where the service reads it back.
+                        File.WriteAllText(GetCertTempPath() + "PData.txt", Convert.ToBase64String(ProtectedData.Protect(Encoding.Default.GetBytes(CertPassword), null, DataProtectionScope.LocalMachine)));
                         RestartService();
 
                         MessageBox.Show("Certificate Import Successful", "Save SSL Cert - MIScan Client Service", MessageBoxButtons.OK, MessageBoxIcon.Information);

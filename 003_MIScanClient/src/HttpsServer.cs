@@ -163,7 +163,16 @@ namespace MIScanClient
                     }
                     else
                     {
-                        string data =  Encoding.Default.GetString(Convert.FromBase64String(File.ReadAllText(CustompfxPword)));
+                        byte[] stored = Convert.FromBase64String(File.ReadAllText(CustompfxPword));
+                        try
+                        {
+                            stored = ProtectedData.Unprotect(stored, null, DataProtectionScope.LocalMachine);
+                        }
+                        catch (CryptographicException)
+                        {
+                            // Saved by an earlier config tool, before the password was encrypted.
+                        }
+                        string data =  Encoding.Default.GetString(stored);
                         phrase = data;
                     }
 
