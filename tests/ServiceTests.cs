@@ -57,11 +57,11 @@ namespace Tests
     /// </summary>
     static class Call
     {
-        public static string Http(string method, string path, string body = null)
+        public static string Http(string method, string path, string body = null, string headers = "")
         {
             using (TcpClient client = new TcpClient("127.0.0.1", 8035))
             {
-                return Send(client.GetStream(), method, path, body);
+                return Send(client.GetStream(), method, path, body, headers);
             }
         }
 
@@ -82,13 +82,13 @@ namespace Tests
                     return null;
                 }
                 Assert.Equal("CN=localhost", new X509Certificate2(ssl.RemoteCertificate).Subject);
-                return Send(ssl, method, path, body);
+                return Send(ssl, method, path, body, "");
             }
         }
 
-        static string Send(Stream stream, string method, string path, string body)
+        static string Send(Stream stream, string method, string path, string body, string headers)
         {
-            string request = method + " " + path + " HTTP/1.1\r\nHost: 127.0.0.1:8035\r\n";
+            string request = method + " " + path + " HTTP/1.1\r\nHost: 127.0.0.1:8035\r\n" + headers;
             if (body != null)
             {
                 request += "Content-Type: application/json\r\nContent-Length: " + body.Length + "\r\n";
@@ -190,6 +190,29 @@ namespace Tests
         }
 
         [Fact]
+        public void OnlyAllowedOriginsMayReadTheAnswers()
+        {
+            // AllowedOrigins in Tests.dll.config, as in the service's .config file.
+            Assert.Contains("Access-Control-Allow-Origin: https://enrol.test", Call.Http("POST", "/miscan/info", null, "Origin: https://enrol.test\r\n"));
+
+            string other = Call.Http("POST", "/miscan/info", null, "Origin: https://other.test\r\n");
+            Assert.StartsWith("HTTP/1.1 200 OK", other);
+            Assert.DoesNotContain("https://other.test", other);
+            Assert.DoesNotContain("Access-Control-Allow-Origin: *", Call.Http("POST", "/miscan/info", null, "Origin: null\r\n"));
+        }
+
+        [Fact]
+        public void StopClosesThePortAndStartOpensItAgain()
+        {
+            Assert.True(HostService.Stop());
+            Thread.Sleep(200);
+            Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", 8035));
+
+            new ServiceHost();
+            Assert.StartsWith("HTTP/1.1 200 OK", Call.Http("GET", "/miscan"));
+        }
+
+        [Fact]
         public void TlsServesTheLandingPageAndInfo()
         {
             Assert.Contains("<title>MIScan Client Service</title>", Call.Tls("GET", "/miscan"));
@@ -199,6 +222,14 @@ namespace Tests
             Assert.Equal("MIS100V2", info.DeviceInfo1.Model);
         }
 
+    }
+
+    /// <summary>
+    /// The service as the service control manager starts and stops it; outside the collection
+    /// above, as it starts and stops the web API of its own.
+    /// </summary>
+    public class ServiceStartTests
+    {
         [Fact]
         public void ServiceStartChecksForUpdatesAndInstallsANewerOne()
         {

@@ -87,7 +87,7 @@ namespace MIScanClient
                 MIScanResObj = new DataContractJsonSerializer(typeof(MIScanResponse));
                 MemoryStream ms = new MemoryStream();
                 MIScanResObj.WriteObject(ms, m_objResponse);
-                string strJson = Encoding.Default.GetString(ms.ToArray());
+                string strJson = Encoding.UTF8.GetString(ms.ToArray());
                 p.WriteSuccessResponse(strJson);
             }
             catch (Exception ex)

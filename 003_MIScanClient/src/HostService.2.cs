@@ -98,6 +98,19 @@ namespace MIScanClient
         private int _ImgFormat = 0;
         private Biometric[] _Biometrics = null;
 
+        // The serializer runs no field initialisers, so a request that leaves a field out gets
+        // these same defaults here.
+        [System.Runtime.Serialization.OnDeserializing]
+        private void SetDefaults(System.Runtime.Serialization.StreamingContext context)
+        {
+            _TimeOut = 10;
+            _NoOfFinger = "0";
+            _Quality = 85;
+            _QualityL = 55;
+            _BioType = "FMR";
+            _Key = "";
+        }
+
         [System.Runtime.Serialization.DataMember(EmitDefaultValue = false)]
         public int TimeOut
         {
@@ -541,7 +554,11 @@ namespace MIScanClient
 
         public void GetOptions()
         {
-            WebOperationContext.Current.OutgoingResponse.Headers.Add("Access-Control-Allow-Origin", "*");
+            string origin = WebOperationContext.Current.IncomingRequest.Headers["Origin"];
+            if (SvcMethods.AllowedOrigins.Contains(origin))
+            {
+                WebOperationContext.Current.OutgoingResponse.Headers.Add("Access-Control-Allow-Origin", origin);
+            }
             WebOperationContext.Current.OutgoingResponse.Headers.Add("Access-Control-Allow-Methods", "POST, GET, OPTIONS");
             WebOperationContext.Current.OutgoingResponse.Headers.Add("Access-Control-Allow-Headers", "Content-Type");
             WebOperationContext.Current.OutgoingResponse.Headers.Add("Access-Control-Max-Age", Int32.MaxValue.ToString());            

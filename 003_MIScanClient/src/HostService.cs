@@ -54,8 +54,8 @@ namespace MIScanClient
             return StartClilentServer();
         }
         /// <summary>
-        /// Clears the listener reference and then removes the netsh binding on port 8035. Any
-        /// exception makes the result false.
+        /// Stops the listeners and then removes the netsh binding on port 8035. Any exception makes
+        /// the result false.
         /// </summary>
         public static bool Stop()
         {
@@ -825,6 +825,7 @@ namespace MIScanClient
             {
                 if (httpServer != null)
                 {
+                    httpServer.Stop();
                     httpServer = null;
                 }
                 httpServer = new ClientHttpServer();
@@ -839,6 +840,7 @@ namespace MIScanClient
             {
                 if (httpsServer != null)
                 {
+                    httpsServer.Stop();
                     httpsServer = null;
                 }
                 httpsServer = new ClientHttpsServer();
@@ -856,6 +858,15 @@ namespace MIScanClient
         {
             try
             {
+                if (httpServer != null)
+                {
+                    httpServer.Stop();
+                }
+                if (httpsServer != null)
+                {
+                    httpsServer.Stop();
+                }
+                httpServer = null;
                 httpsServer = null;
             }
             catch (Exception ex)

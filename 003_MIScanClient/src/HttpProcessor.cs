@@ -38,7 +38,7 @@ namespace MIScanClient
     public string http_method = "";
     public string http_url = "";
     public string http_protocol_versionstring = "";
-    private Hashtable httpHeaders = new Hashtable();
+    private Hashtable httpHeaders = new Hashtable(StringComparer.OrdinalIgnoreCase);
 
     #endregion
 
@@ -150,7 +150,10 @@ namespace MIScanClient
           }
         }
         catch (Exception ex)
-        { }
+        {
+          HostService.WriteLog("process: " + ex.ToString());
+          return;
+        }
         if (Http_Type == "HTTP")
         {
           if (ReadRequestHeaders() == false)
@@ -392,6 +395,7 @@ namespace MIScanClient
       }
       catch (Exception ex)
       {
+        HostService.WriteLog("handlePreFlightRequest: " + ex.ToString());
       }
     }
 
@@ -401,11 +405,11 @@ namespace MIScanClient
       {
         string strurl = httpServer.Url;
         string access_Control_Allow_Origin = "";
-        if (httpHeaders.ContainsKey("Origin") && Convert.ToString(httpHeaders["Origin"]) == "null")
+        if (httpHeaders.ContainsKey("Origin") && Convert.ToString(httpHeaders["Origin"]) == "null" && SvcMethods.AllowedOrigins.Contains("null"))
         {
           access_Control_Allow_Origin = "*";
         }
-        else if (httpHeaders.ContainsKey("Origin") && Convert.ToString(httpHeaders["Origin"]) != "null")
+        else if (httpHeaders.ContainsKey("Origin") && SvcMethods.AllowedOrigins.Contains(Convert.ToString(httpHeaders["Origin"])))
         {
           access_Control_Allow_Origin = httpHeaders["Origin"].ToString();
         }
@@ -413,13 +417,13 @@ namespace MIScanClient
         {
           access_Control_Allow_Origin = strurl;
         }
-        string getDataLength = (data == null ? "0" : data.Length.ToString());
+        string getDataLength = (data == null ? "0" : outputStream.Encoding.GetByteCount(data).ToString());
         StringBuilder strBuilder = new StringBuilder();
         outputStream.WriteLine("HTTP/1.1 200 OK");
         outputStream.WriteLine("Content-Type: " + content_type);
         outputStream.WriteLine("Content-Length: "+ getDataLength);
         outputStream.WriteLine("Connection: Close");
-        outputStream.WriteLine("Cache-Ccontrol: no-cache    ");
+        outputStream.WriteLine("Cache-Control: no-cache    ");
         outputStream.WriteLine("Access-Control-Allow-Origin: " + access_Control_Allow_Origin);
         outputStream.WriteLine("");
         outputStream.WriteLine(data);

@@ -78,7 +78,21 @@ namespace MIScanClient
             }
             catch (Exception ex)
             {
+                // Stop ends the accept loop on purpose; any other end is reported, and the port freed.
+                if (is_active)
+                {
+                    ServerStatus(false, null, ex.ToString());
+                }
+                Stop();
+            }
+        }
 
+        public void Stop()
+        {
+            is_active = false;
+            if (listener != null)
+            {
+                listener.Stop();
             }
         }
 

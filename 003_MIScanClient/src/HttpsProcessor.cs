@@ -24,7 +24,7 @@ namespace MIScanClient
         public string http_url = "";
         public string http_protocol_versionstring = "";
 
-        private Hashtable httpHeaders = new Hashtable();
+        private Hashtable httpHeaders = new Hashtable(StringComparer.OrdinalIgnoreCase);
 
         public HttpsProcessor(TcpClient s, HttpsServer srv)
         {
@@ -315,7 +315,7 @@ namespace MIScanClient
                 httpServer.handlePreFlightRequest(this);
 
             }
-            catch (Exception ex) { }
+            catch (Exception ex) { HostService.WriteLog("handlePreFlightRequest: " + ex.ToString()); }
 
         }
 
@@ -325,11 +325,11 @@ namespace MIScanClient
             {
                 string x = this.httpServer.Url;
                 string url = "";
-                if (httpHeaders.ContainsKey("Origin") && Convert.ToString(httpHeaders["Origin"]) == "null")
+                if (httpHeaders.ContainsKey("Origin") && Convert.ToString(httpHeaders["Origin"]) == "null" && SvcMethods.AllowedOrigins.Contains("null"))
                 {
                     url = "*";
                 }
-                else if (httpHeaders.ContainsKey("Origin") && Convert.ToString(httpHeaders["Origin"]) != "null")
+                else if (httpHeaders.ContainsKey("Origin") && SvcMethods.AllowedOrigins.Contains(Convert.ToString(httpHeaders["Origin"])))
                 {
                     url = httpHeaders["Origin"].ToString();
                 }
@@ -339,14 +339,14 @@ namespace MIScanClient
                 }
 
 
-                string len = (data == null) ? "0" : data.Length.ToString();
+                string len = (data == null) ? "0" : System.Text.Encoding.Default.GetByteCount(data).ToString();
 
                 StringBuilder sb = new StringBuilder();
                 sb.AppendLine("HTTP/1.1 200 OK");
                 sb.AppendLine("Content-Type: " + content_type);
                 sb.AppendLine("Content-Length: " + len);
                 sb.AppendLine("Connection: Close");
-                sb.AppendLine("Cache-Ccontrol: no-cache    ");
+                sb.AppendLine("Cache-Control: no-cache    ");
                 sb.AppendLine("Access-Control-Allow-Origin: " + url);
                 sb.AppendLine();
                 sb.AppendLine(data);

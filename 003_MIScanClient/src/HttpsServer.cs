@@ -66,7 +66,24 @@ namespace MIScanClient
                     System.Windows.Forms.Application.DoEvents();
                 }
             }
-            catch (Exception ex) { }
+            catch (Exception ex)
+            {
+                // Stop ends the accept loop on purpose; any other end is reported, and the port freed.
+                if (is_active)
+                {
+                    ServerStatus(false, null, ex.ToString());
+                }
+                Stop();
+            }
+        }
+
+        public void Stop()
+        {
+            is_active = false;
+            if (listener != null)
+            {
+                listener.Stop();
+            }
         }
 
         private static bool BindSSL()

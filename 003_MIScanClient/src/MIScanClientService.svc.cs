@@ -25,18 +25,21 @@ namespace MIScanClient
     [DataContract()]
     public class MIScanMultiResponse
     {
+        [DataMember()]
         public string ErrorCode
         {
             get { return _ErrorCode; }
             set { _ErrorCode = value; }
         }
 
+        [DataMember()]
         public string ErrorDescription
         {
             get { return _ErrorDescription; }
             set { _ErrorDescription = value; }
         }
 
+        [DataMember()]
         public string ISOTemplate
         {
             get { return _ISOTemplate; }

@@ -205,12 +205,15 @@ namespace MIScanClient
                     if (quality > 0)
                     {
                         byte[] bytesImageData;
-                        if (GetImage(out bytesImageData, IMAGE_FORMAT.BMP) == 0)
+                        if ((ret = GetImage(out bytesImageData, IMAGE_FORMAT.BMP)) == 0)
                         {
                             if (bytesImageData != null)
                             {
-                                Image imageBitmap = Image.FromStream(new MemoryStream(bytesImageData));
-                                bitmapBytes = BitmapToBytes(imageBitmap);
+                                using (MemoryStream imageStream = new MemoryStream(bytesImageData))
+                                using (Image imageBitmap = Image.FromStream(imageStream))
+                                {
+                                    bitmapBytes = BitmapToBytes(imageBitmap);
+                                }
                                 Error = "Success";
                                 _PipeClientCapture.SendCapturePipe(null, "MantraClientServicePipeCapture", 1000, "Stop");
                             }
@@ -224,7 +227,9 @@ namespace MIScanClient
             }
             catch (Exception ex)
             {
+                HostService.WriteLog("Scanner.CaptureIrisData.ex:" + ex.ToString());
                 Error = UnhandledException;
+                return -1;
             }
             finally
             {
@@ -236,6 +241,9 @@ namespace MIScanClient
                 GC.Collect();
                 _PipeClientCapture.SendCapturePipe(null, "MantraClientServicePipeCapture", 1000, "Stop");
             }
+            // A capture with no usable image (quality 0) is no success.
+            if (ret == 0 && bitmapBytes == null)
+                ret = -1;
             if (ret == 0)
                 Error = "Success";
             else
@@ -430,8 +438,10 @@ namespace MIScanClient
                 {
                     if (ObjCaptureData.AutoCaptureBitmap != null)
                     {
-                        Bitmap imageBitmap = new Bitmap(ObjCaptureData.AutoCaptureBitmap);
-                        _PipeClientCapture.SendCapturePipe(imageBitmap, "MantraClientServicePipeCapture", 1000, "");
+                        using (Bitmap imageBitmap = new Bitmap(ObjCaptureData.AutoCaptureBitmap))
+                        {
+                            _PipeClientCapture.SendCapturePipe(imageBitmap, "MantraClientServicePipeCapture", 1000, "");
+                        }
                     }
                 }
                 catch

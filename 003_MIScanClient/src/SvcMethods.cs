@@ -1,3 +1,5 @@
+using System;
+using System.Configuration;
 using System.Security.Cryptography.X509Certificates;
 
 namespace MIScanClient
@@ -14,5 +16,9 @@ namespace MIScanClient
         public const string uninit = "/miscan/uninit";
 
         public static X509Certificate sslCert = null;
+
+        // The web origins whose pages may read the answers: the setting AllowedOrigins in the
+        // program's .config file, separated by commas.
+        public static readonly string[] AllowedOrigins = (ConfigurationManager.AppSettings["AllowedOrigins"] ?? "").Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
     }
 }
