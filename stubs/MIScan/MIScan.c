@@ -1,7 +1,7 @@
 /*
  * Stand-in for the iris scanner's native SDK (MIScan.dll) and its device, which can't be had here.
  * Built as libMIScan.so beside MIScan_Csharp.dll, where Mono resolves DllImport("MIScan.dll").
- * It exports the entry points of 002_MIScanCsharp/src/Dll.cs with the layouts of MIScan_Dll.cs.
+ * It exports the entry points of MIScan_Csharp/Dll.cs with the layouts of MIScan_Dll.cs.
  * What the camera sees is the 8-bit grayscale 640x480 BMP named by the environment variable
  * MISCAN_FRAME; every figure it returns is computed from that frame.
  */
