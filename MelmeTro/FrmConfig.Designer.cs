@@ -1,473 +1,250 @@
-using Org.BouncyCastle.Security;
 using System;
-using System.Data;
-using System.IO;
-using System.Linq;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Permissions;
-using System.ServiceProcess;
-using System.Text;
-using System.Threading;
+using System.ComponentModel;
+using System.Drawing;
 using System.Windows.Forms;
 
 namespace MelmeTro
 {
-    public partial class FrmConfig : Form
+    partial class FrmConfig
     {
-        private static byte[] sslCertPfx = null;
-        private static string CertPassword = "";
-        public static X509Certificate sslCert = null;
-        public static string ServiceName = "MIScanClientSvc";
-        private string FileExt, FileExt1;
+        /// <summary>
+        /// Required designer variable.
+        /// </summary>
+        private System.ComponentModel.IContainer components = null;
 
-        private ServiceController service = new ServiceController(ServiceName);
-        public FrmConfig()
+        /// <summary>
+        /// Clean up any resources being used.
+        /// </summary>
+        /// <param name="disposing">true if managed resources should be disposed; otherwise, false.</param>
+        protected override void Dispose(bool disposing)
         {
-            InitializeComponent();
-        }
-        public static string GetTempPath()
-        {
-            string strServer = "";
-            try
+            // components is only created when the designer adds non-control components, so it may
+            // be null here; the base call still disposes the form's controls.
+            if (disposing && (components != null))
             {
-                strServer = Application.StartupPath + "\\ProxyXML.xml";
+                components.Dispose();
             }
-            catch
-            {
-            }
-            return strServer;
+            base.Dispose(disposing);
         }
 
-        public static string GetApplicationDirPath()
-        {
-            string strServer = "";
-            try
-            {
-                strServer = System.Web.HttpContext.Current.Server.MapPath("~/bin");
-            }
-            catch
-            {
-            }
-            try
-            {
-                strServer = Application.StartupPath;
-            }
-            catch
-            {
-            }
+        #region Windows Form Designer generated code
 
-            if (strServer.Trim().Length > 0)
-            {
-                if (!strServer.EndsWith("/"))
-                {
-                    strServer += "/";
-                }
-            }
-            return strServer;
+        /// <summary>
+        /// Required method for Designer support - do not modify
+        /// the contents of this method with the code editor.
+        /// </summary>
+        private void InitializeComponent()
+        {
+            System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(FrmConfig));
+            this.gbSSLCert = new System.Windows.Forms.GroupBox();
+            this.btnDeleteCertificate = new System.Windows.Forms.Button();
+            this.lblFileName1 = new System.Windows.Forms.Label();
+            this.btnBrowseFile1 = new System.Windows.Forms.Button();
+            this.lblFileName = new System.Windows.Forms.Label();
+            this.btnBrowseFile = new System.Windows.Forms.Button();
+            this.label6 = new System.Windows.Forms.Label();
+            this.btnSaveCert = new System.Windows.Forms.Button();
+            this.txtCertPassword = new System.Windows.Forms.TextBox();
+            this.label7 = new System.Windows.Forms.Label();
+            this.label8 = new System.Windows.Forms.Label();
+            this.cmbSSLFormat = new System.Windows.Forms.ComboBox();
+            this.gbSSLCert.SuspendLayout();
+            this.SuspendLayout();
+            // 
+            // gbSSLCert
+            // 
+            this.gbSSLCert.Controls.Add(this.btnDeleteCertificate);
+            this.gbSSLCert.Controls.Add(this.lblFileName1);
+            this.gbSSLCert.Controls.Add(this.btnBrowseFile1);
+            this.gbSSLCert.Controls.Add(this.lblFileName);
+            this.gbSSLCert.Controls.Add(this.btnBrowseFile);
+            this.gbSSLCert.Controls.Add(this.label6);
+            this.gbSSLCert.Controls.Add(this.btnSaveCert);
+            this.gbSSLCert.Controls.Add(this.txtCertPassword);
+            this.gbSSLCert.Controls.Add(this.label7);
+            this.gbSSLCert.Font = new System.Drawing.Font("Verdana", 8.25F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.gbSSLCert.Location = new System.Drawing.Point(10, 47);
+            this.gbSSLCert.Name = "gbSSLCert";
+            this.gbSSLCert.Size = new System.Drawing.Size(598, 143);
+            this.gbSSLCert.TabIndex = 13;
+            this.gbSSLCert.TabStop = false;
+            this.gbSSLCert.Text = "SSL Certificate";
+            // 
+            // btnDeleteCertificate
+            // 
+            this.btnDeleteCertificate.BackColor = System.Drawing.Color.CadetBlue;
+            this.btnDeleteCertificate.FlatAppearance.BorderColor = System.Drawing.Color.Black;
+            this.btnDeleteCertificate.Font = new System.Drawing.Font("Verdana", 9F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.btnDeleteCertificate.ForeColor = System.Drawing.Color.White;
+            this.btnDeleteCertificate.Location = new System.Drawing.Point(264, 105);
+            this.btnDeleteCertificate.Name = "btnDeleteCertificate";
+            this.btnDeleteCertificate.Size = new System.Drawing.Size(160, 32);
+            this.btnDeleteCertificate.TabIndex = 87;
+            this.btnDeleteCertificate.Text = "Delete Certificate";
+            this.btnDeleteCertificate.UseVisualStyleBackColor = false;
+            this.btnDeleteCertificate.Click += new System.EventHandler(this.btnDeleteCertificate_Click);
+            // 
+            // lblFileName1
+            // 
+            this.lblFileName1.AutoSize = true;
+            this.lblFileName1.Font = new System.Drawing.Font("Microsoft Sans Serif", 6.75F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.lblFileName1.ForeColor = System.Drawing.Color.Maroon;
+            this.lblFileName1.Location = new System.Drawing.Point(13, 108);
+            this.lblFileName1.Name = "lblFileName1";
+            this.lblFileName1.Size = new System.Drawing.Size(0, 12);
+            this.lblFileName1.TabIndex = 86;
+            // 
+            // btnBrowseFile1
+            // 
+            this.btnBrowseFile1.BackColor = System.Drawing.Color.Transparent;
+            this.btnBrowseFile1.FlatAppearance.BorderColor = System.Drawing.Color.White;
+            this.btnBrowseFile1.Font = new System.Drawing.Font("Verdana", 8.25F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.btnBrowseFile1.ForeColor = System.Drawing.SystemColors.Desktop;
+            this.btnBrowseFile1.Image = ((System.Drawing.Image)(resources.GetObject("btnBrowseFile1.Image")));
+            this.btnBrowseFile1.ImageAlign = System.Drawing.ContentAlignment.MiddleLeft;
+            this.btnBrowseFile1.Location = new System.Drawing.Point(9, 67);
+            this.btnBrowseFile1.Name = "btnBrowseFile1";
+            this.btnBrowseFile1.Size = new System.Drawing.Size(178, 31);
+            this.btnBrowseFile1.TabIndex = 85;
+            this.btnBrowseFile1.Text = "BROWSE FILE";
+            this.btnBrowseFile1.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
+            this.btnBrowseFile1.UseVisualStyleBackColor = false;
+            this.btnBrowseFile1.Click += new System.EventHandler(this.btnBrowseFile1_Click);
+            // 
+            // lblFileName
+            // 
+            this.lblFileName.AutoSize = true;
+            this.lblFileName.Font = new System.Drawing.Font("Microsoft Sans Serif", 6.75F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.lblFileName.ForeColor = System.Drawing.Color.Maroon;
+            this.lblFileName.Location = new System.Drawing.Point(12, 52);
+            this.lblFileName.Name = "lblFileName";
+            this.lblFileName.Size = new System.Drawing.Size(0, 12);
+            this.lblFileName.TabIndex = 84;
+            // 
+            // btnBrowseFile
+            // 
+            this.btnBrowseFile.BackColor = System.Drawing.Color.Transparent;
+            this.btnBrowseFile.FlatAppearance.BorderColor = System.Drawing.Color.White;
+            this.btnBrowseFile.Font = new System.Drawing.Font("Verdana", 8.25F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.btnBrowseFile.ForeColor = System.Drawing.SystemColors.Desktop;
+            this.btnBrowseFile.Image = ((System.Drawing.Image)(resources.GetObject("btnBrowseFile.Image")));
+            this.btnBrowseFile.ImageAlign = System.Drawing.ContentAlignment.MiddleLeft;
+            this.btnBrowseFile.Location = new System.Drawing.Point(10, 23);
+            this.btnBrowseFile.Name = "btnBrowseFile";
+            this.btnBrowseFile.Size = new System.Drawing.Size(178, 31);
+            this.btnBrowseFile.TabIndex = 82;
+            this.btnBrowseFile.Text = "BROWSE FILE";
+            this.btnBrowseFile.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
+            this.btnBrowseFile.UseVisualStyleBackColor = false;
+            this.btnBrowseFile.Click += new System.EventHandler(this.btnBrowseFile_Click);
+            // 
+            // label6
+            // 
+            this.label6.AutoSize = true;
+            this.label6.Font = new System.Drawing.Font("Verdana", 8.25F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.label6.ForeColor = System.Drawing.Color.Red;
+            this.label6.Location = new System.Drawing.Point(7, 116);
+            this.label6.Name = "label6";
+            this.label6.Size = new System.Drawing.Size(0, 13);
+            this.label6.TabIndex = 10;
+            this.label6.Visible = false;
+            // 
+            // btnSaveCert
+            // 
+            this.btnSaveCert.BackColor = System.Drawing.Color.CadetBlue;
+            this.btnSaveCert.FlatAppearance.BorderColor = System.Drawing.Color.Black;
+            this.btnSaveCert.Font = new System.Drawing.Font("Verdana", 9F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.btnSaveCert.ForeColor = System.Drawing.Color.White;
+            this.btnSaveCert.Location = new System.Drawing.Point(430, 105);
+            this.btnSaveCert.Name = "btnSaveCert";
+            this.btnSaveCert.Size = new System.Drawing.Size(160, 32);
+            this.btnSaveCert.TabIndex = 9;
+            this.btnSaveCert.Text = "Save Certificate";
+            this.btnSaveCert.UseVisualStyleBackColor = false;
+            this.btnSaveCert.Click += new System.EventHandler(this.btnSaveCert_Click);
+            // 
+            // txtCertPassword
+            // 
+            this.txtCertPassword.Font = new System.Drawing.Font("Verdana", 9F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.txtCertPassword.Location = new System.Drawing.Point(392, 27);
+            this.txtCertPassword.Name = "txtCertPassword";
+            this.txtCertPassword.Size = new System.Drawing.Size(198, 22);
+            this.txtCertPassword.TabIndex = 3;
+            this.txtCertPassword.UseSystemPasswordChar = true;
+            // 
+            // label7
+            // 
+            this.label7.AutoSize = true;
+            this.label7.Font = new System.Drawing.Font("Verdana", 9F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.label7.Location = new System.Drawing.Point(313, 31);
+            this.label7.Name = "label7";
+            this.label7.Size = new System.Drawing.Size(78, 14);
+            this.label7.TabIndex = 2;
+            this.label7.Text = "Password :";
+            // 
+            // label8
+            // 
+            this.label8.AutoSize = true;
+            this.label8.Font = new System.Drawing.Font("Verdana", 9F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.label8.Location = new System.Drawing.Point(13, 15);
+            this.label8.Name = "label8";
+            this.label8.Size = new System.Drawing.Size(170, 14);
+            this.label8.TabIndex = 88;
+            this.label8.Text = "Select Certificate Format :";
+            // 
+            // cmbSSLFormat
+            // 
+            this.cmbSSLFormat.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
+            this.cmbSSLFormat.Font = new System.Drawing.Font("Verdana", 9F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.cmbSSLFormat.FormattingEnabled = true;
+            this.cmbSSLFormat.Location = new System.Drawing.Point(189, 11);
+            this.cmbSSLFormat.Name = "cmbSSLFormat";
+            this.cmbSSLFormat.Size = new System.Drawing.Size(419, 22);
+            this.cmbSSLFormat.TabIndex = 87;
+            this.cmbSSLFormat.SelectedIndexChanged += new System.EventHandler(this.cmbSSLFormat_SelectedIndexChanged);
+            // 
+            // FrmConfig
+            // 
+            this.AutoScaleDimensions = new System.Drawing.SizeF(7F, 13F);
+            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
+            this.ClientSize = new System.Drawing.Size(620, 200);
+            this.Controls.Add(this.label8);
+            this.Controls.Add(this.gbSSLCert);
+            this.Controls.Add(this.cmbSSLFormat);
+            this.Font = new System.Drawing.Font("Verdana", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
+            this.MaximizeBox = false;
+            this.MinimizeBox = false;
+            this.Name = "FrmConfig";
+            this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
+            this.Text = "Configure Contoso MIScan Client Service";
+            this.Load += new System.EventHandler(this.FrmConfigRD_Load);
+            this.gbSSLCert.ResumeLayout(false);
+            this.gbSSLCert.PerformLayout();
+            this.ResumeLayout(false);
+            this.PerformLayout();
+
         }
 
-        public static string GetCertTempPath()
-        {
-            string strServer = "";
-            strServer = Application.StartupPath;
-            if (!strServer.EndsWith("/"))
-            {
-                strServer += "/";
-            }
-            strServer += "SSLCertificate/";
-            if (!Directory.Exists(strServer))
-            {
-                Directory.CreateDirectory(strServer);
-            }
-            return strServer;
-        }
-        /// Create a .NET X509Certificate2 (with private key) from a BouncyCastle X509Certificate
-        private X509Certificate2 CreatePkcs12(Org.BouncyCastle.X509.X509Certificate bcCert, Org.BouncyCastle.Crypto.AsymmetricKeyParameter privateKey)
-        {
-            try
-            {
-                X509Certificate NetCert = DotNetUtilities.ToX509Certificate(bcCert);
-                File.WriteAllBytes(GetCertTempPath() + "server.cer", NetCert.Export(X509ContentType.Cert));
-                byte[] certPfx = NetCert.Export(X509ContentType.Pfx, CertPassword);
-
-                X509Certificate2 NetCertKeyPair = new X509Certificate2(certPfx, CertPassword, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet);
-
-                if (privateKey != null)
-                {
-                    RSAParameters rp = DotNetUtilities.ToRSAParameters(privateKey as Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters);
-                    CspParameters cp = new CspParameters() { KeyContainerName = "KeyContainer" };
-                    RSACryptoServiceProvider rsaCryptoProvider = new RSACryptoServiceProvider(cp);
-                    rsaCryptoProvider.ImportParameters(rp);
-                    NetCertKeyPair.PrivateKey = rsaCryptoProvider;
-                }
-
-                return NetCertKeyPair;
-            }
-            catch (Exception ex)
-            {
-                MessageBox.Show(ex.Message, "Create Certificate", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                return null;
-            }
-            finally
-            {
-            }
-        }
-
-        /// Reads the underlying Key from a PEM string
-        /// Expects the complete PEM String
-        /// Returns an AsymmetricKeyParameter. 
-        public Org.BouncyCastle.Crypto.AsymmetricKeyParameter ReadAsymmetricKeyParameter(string KeyStr)
-        {
-            using (var textReader = new StringReader(KeyStr))
-            {
-                // A traditional RSA key (BEGIN RSA PRIVATE KEY) reads as a key pair.
-                object key = new Org.BouncyCastle.OpenSsl.PemReader(textReader).ReadObject();
-                if (key is Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair)
-                {
-                    return ((Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair)key).Private;
-                }
-                return (Org.BouncyCastle.Crypto.AsymmetricKeyParameter)key;
-            }
-        }
-
-        private static string GetBytesFromPEM(string pemString, string section)
-        {
-            // A traditional RSA key keeps its own label, which its body needs.
-            if (pemString.Contains("-----BEGIN RSA " + section + "-----"))
-            {
-                section = "RSA " + section;
-            }
-            var header = String.Format("-----BEGIN {0}-----", section);
-            var footer = String.Format("-----END {0}-----", section);
-
-            var start = pemString.IndexOf(header, StringComparison.Ordinal);
-            if (start < 0)
-                return null;
-
-            var end = pemString.IndexOf(footer, start, StringComparison.Ordinal) - start;
-
-            if (end < 0)
-                return null;
-
-            return pemString.Substring(start, end + footer.Length);
-        }
-
-        private DataTable CreateSSLFormatTable()
-        {
-            DataTable dt = new DataTable();
-            dt.Columns.Add("MastCode", typeof(byte));
-            dt.Columns.Add("MastName", typeof(string));
-
-            DataRow dr = dt.NewRow();
-            dr["MastCode"] = 0;
-            dr["MastName"] = "Select Certificate Format";
-
-            DataRow dr1 = dt.NewRow();
-            dr1["MastCode"] = 1;
-            dr1["MastName"] = "Privacy Enhanced Mail(PEM)";
-
-            DataRow dr2 = dt.NewRow();
-            dr2["MastCode"] = 2;
-            dr2["MastName"] = "Certificate With Key File";
-
-            DataRow dr3 = dt.NewRow();
-            dr3["MastCode"] = 3;
-            dr3["MastName"] = "Personal Information Exchange(PFX)";
-
-            dt.Rows.Add(dr);
-            dt.Rows.Add(dr1);
-            dt.Rows.Add(dr2);
-            dt.Rows.Add(dr3);
-
-            dt.AcceptChanges();
-            return dt;
-        }
-
-        private void BindSSLFormat()
-        {
-            Control.CheckForIllegalCrossThreadCalls = false;
-            cmbSSLFormat.DataSource = CreateSSLFormatTable();
-            cmbSSLFormat.DisplayMember = "MastName";
-            cmbSSLFormat.ValueMember = "MastCode";
-            cmbSSLFormat.SelectedIndex = 0;
-        }
-
-        public void RestartService()
-        {
-            try
-            {
-                try { service.Stop(); } catch (Exception) { }
-                service = new ServiceController(ServiceName);
-                Thread.Sleep(2000);
-
-                try { service.Start(); } catch (Exception) { }
-                service = new ServiceController(ServiceName);
-                Thread.Sleep(2000);
-            }
-            catch (Exception ex)
-            {
-                MessageBox.Show(ex.Message, "MIScan Client Service - Restart Service", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            }
-        }
-
-        private void FrmConfigRD_Load(object sender, EventArgs e)
-        {
-            try
-            {
-                #region SSL Cert
-
-                BindSSLFormat();
-
-                #endregion
-            }
-            catch (Exception ex)
-            {
-                MessageBox.Show(ex.Message, "Proxy Modifier", MessageBoxButtons.OK, MessageBoxIcon.Error);
-            }
-        }
-
-        private void cmbSSLFormat_SelectedIndexChanged(object sender, EventArgs e)
-        {
-            try
-            {
-                gbSSLCert.Visible = true;
-                lblFileName1.Visible = false;
-                btnBrowseFile1.Visible = false;
-
-                if (cmbSSLFormat.SelectedValue.ToString() == "1")
-                {
-                    gbSSLCert.Text = "Privacy Enhanced Mail(PEM) With Password";
-                    btnBrowseFile.Text = "Browse.PEM File";
-                    FileExt = "Cert files (*.pem)|*.pem";
-                }
-                else if (cmbSSLFormat.SelectedValue.ToString() == "2")
-                {
-                    lblFileName1.Visible = true;
-                    btnBrowseFile1.Visible = true;
-
-                    gbSSLCert.Text = "Certificate With Key File and Password";
-                    btnBrowseFile.Text = "Browse .Cer/Crt File";
-                    btnBrowseFile1.Text = "Browse .Key File";
-                    FileExt = "Cert files (*.cer,*.crt)|*.cer;*.crt";
-                    FileExt1 = "Cert files (*.key)|*.key";
-                }
-                else if (cmbSSLFormat.SelectedValue.ToString() == "3")
-                {
-                    gbSSLCert.Text = "Personal Information Exchange(PFX) With Password";
-                    btnBrowseFile.Text = "Browse .PFX File";
-                    FileExt = "Cert files (*.pfx)|*.pfx";
-                }
-                else
-                {
-                    gbSSLCert.Visible = false;
-                }
-                txtCertPassword.Text = "";
-                lblFileName.Text = "";
-                lblFileName1.Text = "";
-            }
-            catch (Exception ex)
-            {
-                MessageBox.Show(ex.Message, "Save SSL Cert - MIScan Client Service", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            }
-        }
-
-        private void btnBrowseFile_Click(object sender, EventArgs e)
-        {
-            try
-            {
-                using (var fbd = new OpenFileDialog())
-                {
-                    fbd.InitialDirectory = GetTempPath();
-                    fbd.Title = "Browse Text Files";
-                    fbd.CheckFileExists = true;
-                    fbd.CheckPathExists = true;
-                    fbd.Filter = FileExt;
-                    fbd.FilterIndex = 2;
-                    fbd.RestoreDirectory = true;
-                    fbd.ReadOnlyChecked = true;
-                    fbd.ShowReadOnly = true;
-
-                    if (fbd.ShowDialog() == DialogResult.OK)
-                    {
-                        if (new[] { "pem", "cer", "crt", "pfx" }.Contains(fbd.SafeFileName.Split('.').Last().ToLower()))
-                        {
-                            lblFileName.Text = fbd.FileName;
-                        }
-                        else
-                        {
-                            MessageBox.Show("Only text file allow or invalid file type or access denied!", "Save SSL Cert - MIScan Client Service", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                        }
-                    }
-                }
-            }
-            catch (Exception ab)
-            {
-                MessageBox.Show("Invalid file type or access denied : " + ab.Message, "Save SSL Cert - MIScan Client Service", MessageBoxButtons.OK, MessageBoxIcon.Error);
-            }
-        }
-
-        private void btnBrowseFile1_Click(object sender, EventArgs e)
-        {
-            try
-            {
-                using (var fbd = new OpenFileDialog())
-                {
-                    fbd.InitialDirectory = GetTempPath();
-                    fbd.Title = "Browse Text Files";
-                    fbd.CheckFileExists = true;
-                    fbd.CheckPathExists = true;
-                    fbd.DefaultExt = "key";
-                    fbd.Filter = FileExt1;
-                    fbd.FilterIndex = 2;
-                    fbd.RestoreDirectory = true;
-                    fbd.ReadOnlyChecked = true;
-                    fbd.ShowReadOnly = true;
-                    if (fbd.ShowDialog() == DialogResult.OK)
-                    {
-                        if (fbd.SafeFileName.Split('.').Last().ToLower() == "key")
-                        {
-                            lblFileName1.Text = fbd.FileName;
-                        }
-                        else
-                        {
-                            MessageBox.Show("Only text file allow or invalid file type or access denied!", "Save SSL Cert - MIScan Client Service", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                        }
-                    }
-                }
-            }
-            catch (Exception ab)
-            {
-                MessageBox.Show("Invalid file type or access denied : " + ab.Message, "Save SSL Cert - MIScan Client Service", MessageBoxButtons.OK, MessageBoxIcon.Error);
-            }
-        }
-
-        private void btnSaveCert_Click(object sender, EventArgs e)
-        {
-            try
-            {
-                CertPassword = txtCertPassword.Text.Trim();
-                sslCertPfx = null;
-
-
-                DialogResult result1 = DialogResult.Yes;
-                if (string.IsNullOrEmpty(CertPassword))
-                {
-                    result1 = MessageBox.Show("Are you sure to save Certificate without Password ??", "Confirmation!!", MessageBoxButtons.YesNo);
-                }
-
-                if (result1 == DialogResult.Yes)
-                {
-                    if (cmbSSLFormat.SelectedValue.ToString() == "1")
-                    {
-                        try
-                        {
-                            if (string.IsNullOrEmpty(lblFileName.Text))
-                            {
-                                MessageBox.Show("Please Select File", "Save SSL Cert - MIScan Client Service", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                                return;
-                            }
-
-                            string fileName = lblFileName.Text;
-                            string pemString = System.IO.File.ReadAllText(fileName);
-                            byte[] bCert = Encoding.Default.GetBytes(pemString);
-                            var privateKey = GetBytesFromPEM(pemString, "PRIVATE KEY");
-
-                            Org.BouncyCastle.X509.X509CertificateParser x509CertificateParser = new Org.BouncyCastle.X509.X509CertificateParser();
-                            Org.BouncyCastle.X509.X509Certificate bcCert = x509CertificateParser.ReadCertificate(bCert);
-
-                            X509Certificate2 NetCertKeyPair = CreatePkcs12(bcCert, ReadAsymmetricKeyParameter(privateKey));
-                            byte[] pfx = NetCertKeyPair.Export(X509ContentType.Pfx, CertPassword);
-                            sslCertPfx = pfx;
-                        }
-                        catch (Exception)
-                        {
-                            throw;
-                        }
-                    }
-                    else if (cmbSSLFormat.SelectedValue.ToString() == "2")
-                    {
-                        if (string.IsNullOrEmpty(lblFileName.Text) || string.IsNullOrEmpty(lblFileName1.Text))
-                        {
-                            MessageBox.Show("Please Select File", "Save SSL Cert - MIScan Client Service", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                            return;
-                        }
-
-                        string fileName = lblFileName.Text;
-                        string keyFileName = lblFileName1.Text;
-
-                        string pemString = System.IO.File.ReadAllText(fileName);
-                        byte[] bCert = Encoding.Default.GetBytes(pemString);
-
-                        string keyPemString = System.IO.File.ReadAllText(keyFileName);
-
-                        Org.BouncyCastle.X509.X509CertificateParser x509CertificateParser = new Org.BouncyCastle.X509.X509CertificateParser();
-                        Org.BouncyCastle.X509.X509Certificate bcCert = x509CertificateParser.ReadCertificate(bCert);
-
-                        X509Certificate2 NetCertKeyPair = CreatePkcs12(bcCert, ReadAsymmetricKeyParameter(keyPemString));
-                        byte[] pfx = NetCertKeyPair.Export(X509ContentType.Pfx, CertPassword);
-                        sslCertPfx = pfx;
-                    }
-                    else if (cmbSSLFormat.SelectedValue.ToString() == "3")
-                    {
-                        if (string.IsNullOrEmpty(lblFileName.Text))
-                        {
-                            MessageBox.Show("Please Select File", "Certiificate", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                            return;
-                        }
-
-                        string fileName = lblFileName.Text;
-                        var pfx = File.ReadAllBytes(fileName);
-                        sslCertPfx = pfx;
-
-                        var certPath = fileName;
-                        var certPassword = CertPassword;
-                        var cert = new X509Certificate2(certPath, certPassword, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
-
-                        File.WriteAllBytes(GetCertTempPath() + "server.cer", cert.Export(X509ContentType.Cert));
-                    }
-
-                    if (sslCertPfx != null)
-                    {
-                        File.WriteAllBytes(GetCertTempPath() + "server.pfx", sslCertPfx);
-                        // Encrypted for this machine (DPAPI), where the service reads it back.
-                        File.WriteAllText(GetCertTempPath() + "PData.txt", Convert.ToBase64String(ProtectedData.Protect(Encoding.Default.GetBytes(CertPassword), null, DataProtectionScope.LocalMachine)));
-                        RestartService();
-
-                        MessageBox.Show("Certificate Import Successful", "Save SSL Cert - MIScan Client Service", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                    }
-                    else
-                    {
-                        MessageBox.Show("Certificate Not Valid", "Save SSL Cert - MIScan Client Service", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                MessageBox.Show(ex.Message, "Certificate Generation Error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            }
-            finally
-            {
-                txtCertPassword.Text = "";
-                lblFileName.Text = "";
-                lblFileName1.Text = "";
-            }
-        }
-
-        private void btnDeleteCertificate_Click(object sender, EventArgs e)
-        {
-            try
-            {
-                if (Directory.Exists(GetCertTempPath()))
-                {
-                    Array.ForEach(Directory.GetFiles(GetCertTempPath()), File.Delete);
-                    MessageBox.Show("Certificate Deleted Successful", "Delete SSL Cert - MIScan Client Service", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                }
-            }
-            catch (Exception ex)
-            {
-                MessageBox.Show(ex.Message, "Certificate Deletation Error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            }
-        }
+        #endregion
+        /// <summary>
+        /// This label holds the key file path, used only in the certificate-with-key-file format.
+        /// </summary>
+        internal System.Windows.Forms.Label lblFileName1;
+        internal System.Windows.Forms.Button btnBrowseFile1;
+        /// <summary>
+        /// The label's text holds the chosen file path and is read by the save handler. Empty text
+        /// means no file is picked, and saving then stops with a prompt.
+        /// </summary>
+        internal System.Windows.Forms.Label lblFileName;
+        internal System.Windows.Forms.Button btnBrowseFile;
+        private System.Windows.Forms.Label label6;
+        private System.Windows.Forms.Button btnSaveCert;
+        private System.Windows.Forms.TextBox txtCertPassword;
+        private System.Windows.Forms.Label label7;
+        private System.Windows.Forms.Label label8;
+        private System.Windows.Forms.ComboBox cmbSSLFormat;
+        private System.Windows.Forms.GroupBox gbSSLCert;
+        private System.Windows.Forms.Button btnDeleteCertificate;
     }
 }
