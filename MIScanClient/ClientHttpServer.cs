@@ -39,7 +39,7 @@ namespace MIScanClient
         {
             try
             {
-                DataContractJsonSerializer MIScanResObj = new DataContractJsonSerializer(typeof(MIScanRequest));
+                DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(MIScanRequest));
                 MIScanResponse m_objResponse = new MIScanResponse();
                 MIScanMultiResponse m_objMultiFResponse = new MIScanMultiResponse();
                 MIScanService m_objService = new MIScanService();
@@ -50,7 +50,7 @@ namespace MIScanClient
                 }
                 else if (method == SvcMethods.capture.ToString())
                 {
-                    MIScanReq_POST = (MIScanRequest)MIScanResObj.ReadObject(inputData);
+                    MIScanReq_POST = (MIScanRequest)serializer.ReadObject(inputData);
                     if (MIScanReq_POST != null)
                     {
                         m_objResponse = m_objService.Capture(MIScanReq_POST);
@@ -63,7 +63,7 @@ namespace MIScanClient
                 }
                 else if (method == SvcMethods.getimage.ToString())
                 {
-                    MIScanReq_POST = (MIScanRequest)MIScanResObj.ReadObject(inputData);
+                    MIScanReq_POST = (MIScanRequest)serializer.ReadObject(inputData);
                     if (MIScanReq_POST != null)
                     {
                         m_objResponse = m_objService.GetImage(MIScanReq_POST);
@@ -84,9 +84,9 @@ namespace MIScanClient
                     return;
                 }
                 
-                MIScanResObj = new DataContractJsonSerializer(typeof(MIScanResponse));
+                serializer = new DataContractJsonSerializer(typeof(MIScanResponse));
                 MemoryStream ms = new MemoryStream();
-                MIScanResObj.WriteObject(ms, m_objResponse);
+                serializer.WriteObject(ms, m_objResponse);
                 string strJson = Encoding.UTF8.GetString(ms.ToArray());
                 p.WriteSuccessResponse(strJson);
             }

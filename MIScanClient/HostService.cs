@@ -40,10 +40,10 @@ namespace MIScanClient
         private static extern uint GetWindowsDirectory(StringBuilder lpBuffer, uint uSize);
 
         /// <summary>
-        /// The return value reflects only StartClilentServer. TLS binding and certificate import
+        /// The return value reflects only StartClientServer. TLS binding and certificate import
         /// are not performed here.
         /// </summary>
-        public static bool Start<TSerivce>(Uri baseAddress, ref string error)
+        public static bool Start<TService>(Uri baseAddress, ref string error)
         {
             bool SSLEnabled = false;
             if (baseAddress.ToString().ToLower().StartsWith("https"))
@@ -51,7 +51,7 @@ namespace MIScanClient
                 SSLEnabled = true;
             }
 
-            return StartClilentServer();
+            return StartClientServer();
         }
         /// <summary>
         /// Stops the listeners and then removes the netsh binding on port 8035. Any exception makes
@@ -61,7 +61,7 @@ namespace MIScanClient
         {
             try
             {
-                StopClilentServer();
+                StopClientServer();
                 UnBindSSL();
                 return true;
             }
@@ -819,7 +819,7 @@ namespace MIScanClient
         /// A failure to start HTTP does not prevent the HTTPS attempt, and only HTTPS decides the
         /// result. Listener threads are background threads, so they do not keep the process alive.
         /// </summary>
-        private static bool StartClilentServer()
+        private static bool StartClientServer()
         {
             try
             {
@@ -854,7 +854,7 @@ namespace MIScanClient
                 return false;
             }
         }
-        private static void StopClilentServer()
+        private static void StopClientServer()
         {
             try
             {

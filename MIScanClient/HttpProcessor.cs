@@ -102,7 +102,7 @@ namespace MIScanClient
         httpsServer = null;
       }
       httpsServer = new ClientHttpsServer();
-      HttpsProcessor p1 = new HttpsProcessor(socket, httpsServer);
+      HttpsProcessor httpsProcessor = new HttpsProcessor(socket, httpsServer);
       try
       {
         try
@@ -136,8 +136,8 @@ namespace MIScanClient
           {
             sslStream = new SslStream(socket.GetStream());
             sslStream.AuthenticateAsServer(SvcMethods.sslCert, false, SslProtocols.Tls11 | SslProtocols.Tls12 | SslProtocols.Tls13, true);
-            p1.sslStream = sslStream;
-            int ret = p1.ParseAndValidateRequest();
+            httpsProcessor.sslStream = sslStream;
+            int ret = httpsProcessor.ParseAndValidateRequest();
             if (ret != 0)
             {
               if (ret == 1)
@@ -163,7 +163,7 @@ namespace MIScanClient
         }
         else
         {
-          if (p1.ReadRequestHeaders() == false)
+          if (httpsProcessor.ReadRequestHeaders() == false)
           {
             return;
           }
@@ -181,13 +181,13 @@ namespace MIScanClient
         }
         else
         {
-          if (p1.http_method.ToUpper() == httpVERBS.GET.ToString())
+          if (httpsProcessor.http_method.ToUpper() == httpVERBS.GET.ToString())
           {
-            p1.handleGETRequest(p1.http_url);
+            httpsProcessor.handleGETRequest(httpsProcessor.http_url);
           }
-          else if (p1.http_method.ToUpper() == httpVERBS.POST.ToString())
+          else if (httpsProcessor.http_method.ToUpper() == httpVERBS.POST.ToString())
           {
-            p1.handlePOSTRequest(p1.http_url);
+            httpsProcessor.handlePOSTRequest(httpsProcessor.http_url);
           }
         }
       }

@@ -33,7 +33,7 @@ namespace MIScanClient
                 Boolean portbind = BindSSL();
                 if (portbind == false) { return; }
 
-                string exFilter = "";
+                string info = "";
                 _url = "";
 
                 try
@@ -42,14 +42,14 @@ namespace MIScanClient
                     listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                     this.listener.Start();
                     _url = "https://" + IPAddress.Loopback.ToString() + ":" + 8035.ToString() + "/";
-                    exFilter = "Success";
-                    ServerStatus(true, Url, exFilter);
-                    exFilter = "";
+                    info = "Success";
+                    ServerStatus(true, Url, info);
+                    info = "";
                 }
                 catch (Exception ex)
                 {
-                    exFilter = ex.ToString();
-                    ServerStatus(false, null, exFilter);
+                    info = ex.ToString();
+                    ServerStatus(false, null, info);
                     return;
                 }
 

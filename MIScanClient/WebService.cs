@@ -816,14 +816,14 @@ namespace MIScanClient
             try
             {                
                 MIScanResponse respData = new MIScanResponse();
-                MIScanService markBrainGoService = new MIScanService();
+                MIScanService service = new MIScanService();
                 if (method == "/miscan".ToString())
                 {
                     p.WriteLandingResponse();
                 }
                 else if (method == "/miscan/info".ToString())
                 {
-                    respData = markBrainGoService.info();
+                    respData = service.info();
                     DataContractJsonSerializer respSerializer = new DataContractJsonSerializer(typeof(MIScanResponse));
                     MemoryStream msRespBody = new MemoryStream();
                     respSerializer.WriteObject(msRespBody, respData);
@@ -848,18 +848,18 @@ namespace MIScanClient
             {
                 DataContractJsonSerializer reqSerializer = new DataContractJsonSerializer(typeof(MIScanRequest));
                 MIScanResponse respData = new MIScanResponse();
-                MIScanService markBrainGoService = new MIScanService();                
+                MIScanService service = new MIScanService();                
 
                 if (method == "/miscan/info".ToString())
                 {
-                    respData = markBrainGoService.info();                    
+                    respData = service.info();                    
                 }
                 else if (method == "/miscan/capture".ToString())
                 {
                     MIScanRequest reqData = (MIScanRequest)reqSerializer.ReadObject(inputData);
                     if (reqData != null)
                     {
-                        respData = markBrainGoService.Capture(reqData);
+                        respData = service.Capture(reqData);
                     }
                     else
                     {
@@ -872,7 +872,7 @@ namespace MIScanClient
                     MIScanRequest reqData = (MIScanRequest)reqSerializer.ReadObject(inputData);
                     if (reqData != null)
                     {
-                        respData = markBrainGoService.GetImage(reqData);
+                        respData = service.GetImage(reqData);
                     }
                     else
                     {
