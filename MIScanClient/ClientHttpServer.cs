@@ -15,10 +15,7 @@ namespace MIScanClient
         {
             try
             {
-                MIScanResponse m_objResponse = new MIScanResponse();
-                MIScanService m_objService = new MIScanService();
-
-                if (method == SvcMethods.landing.ToString())
+                if (method == SvcMethods.landing)
                 {
                     p.WriteLandingResponse();
                 }
@@ -41,14 +38,13 @@ namespace MIScanClient
             {
                 DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(MIScanRequest));
                 MIScanResponse m_objResponse = new MIScanResponse();
-                MIScanMultiResponse m_objMultiFResponse = new MIScanMultiResponse();
                 MIScanService m_objService = new MIScanService();
                 MIScanRequest MIScanReq_POST;
-                if (method == SvcMethods.info.ToString())
+                if (method == SvcMethods.info)
                 {
                     m_objResponse = m_objService.info(null);
                 }
-                else if (method == SvcMethods.capture.ToString())
+                else if (method == SvcMethods.capture)
                 {
                     MIScanReq_POST = (MIScanRequest)serializer.ReadObject(inputData);
                     if (MIScanReq_POST != null)
@@ -61,7 +57,7 @@ namespace MIScanClient
                         return;
                     }
                 }
-                else if (method == SvcMethods.getimage.ToString())
+                else if (method == SvcMethods.getimage)
                 {
                     MIScanReq_POST = (MIScanRequest)serializer.ReadObject(inputData);
                     if (MIScanReq_POST != null)
@@ -74,7 +70,7 @@ namespace MIScanClient
                         return;
                     }
                 }
-                else if (method == SvcMethods.uninit.ToString())
+                else if (method == SvcMethods.uninit)
                 {
                     m_objResponse = m_objService.Uninit();
                 }

@@ -472,7 +472,6 @@ namespace MIScanClient
 
             try
             {
-                string sPath = GetApplicationDirPath();
                 // GetCallingAssembly depends on who called this method, so the resource must live
                 // in that assembly.
                 objExecAssemblyToScan = Assembly.GetCallingAssembly();
@@ -511,14 +510,12 @@ namespace MIScanClient
 
             try
             {
-                string sPath = GetApplicationDirPath();
                 objExecAssemblyToScan = Assembly.GetCallingAssembly();
                 resManager = new ResourceManager("MIScanClient.CertResource", objExecAssemblyToScan);
 
                 try
                 {
-                    string phrase = resManager.GetString("phrase");
-                    return phrase;
+                    return resManager.GetString("phrase");
                 }
                 catch (Exception ex)
                 {
@@ -549,14 +546,12 @@ namespace MIScanClient
 
             try
             {
-                string sPath = GetApplicationDirPath();
                 objExecAssemblyToScan = Assembly.GetCallingAssembly();
                 resManager = new ResourceManager("MIScanClient.CertResource", objExecAssemblyToScan);
 
                 try
                 {
-                    string page = (string)resManager.GetObject("MIScanClientService");
-                    return page;
+                    return (string)resManager.GetObject("MIScanClientService");
                 }
                 catch (Exception ex)
                 {

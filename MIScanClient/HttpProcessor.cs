@@ -403,7 +403,6 @@ namespace MIScanClient
     {
       try
       {
-        string strurl = httpServer.Url;
         string access_Control_Allow_Origin = "";
         if (httpHeaders.ContainsKey("Origin") && Convert.ToString(httpHeaders["Origin"]) == "null" && SvcMethods.AllowedOrigins.Contains("null"))
         {
@@ -415,10 +414,9 @@ namespace MIScanClient
         }
         else
         {
-          access_Control_Allow_Origin = strurl;
+          access_Control_Allow_Origin = httpServer.Url;
         }
         string getDataLength = (data == null ? "0" : outputStream.Encoding.GetByteCount(data).ToString());
-        StringBuilder strBuilder = new StringBuilder();
         outputStream.WriteLine("HTTP/1.1 200 OK");
         outputStream.WriteLine("Content-Type: " + content_type);
         outputStream.WriteLine("Content-Length: "+ getDataLength);

@@ -323,7 +323,6 @@ namespace MIScanClient
         {
             try
             {
-                string x = this.httpServer.Url;
                 string url = "";
                 if (httpHeaders.ContainsKey("Origin") && Convert.ToString(httpHeaders["Origin"]) == "null" && SvcMethods.AllowedOrigins.Contains("null"))
                 {
@@ -335,7 +334,7 @@ namespace MIScanClient
                 }
                 else
                 {
-                    url = x;
+                    url = this.httpServer.Url;
                 }
 
 

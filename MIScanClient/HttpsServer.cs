@@ -30,8 +30,7 @@ namespace MIScanClient
             try
             {
                 ImportSSL();
-                Boolean portbind = BindSSL();
-                if (portbind == false) { return; }
+                if (BindSSL() == false) { return; }
 
                 string info = "";
                 _url = "";
@@ -167,8 +166,6 @@ namespace MIScanClient
             System.Resources.ResourceManager objResourceManager = null;
             try
             {
-                string path = GetApplicationDirPath();
-
                 objBinRes = System.Reflection.Assembly.GetCallingAssembly();
                 objResourceManager = new System.Resources.ResourceManager("MIScanClient.CertResource", objBinRes);
                 try
@@ -189,8 +186,7 @@ namespace MIScanClient
                         {
                             // Saved by an earlier config tool, before the password was encrypted.
                         }
-                        string data =  Encoding.Default.GetString(stored);
-                        phrase = data;
+                        phrase = Encoding.Default.GetString(stored);
                     }
 
                     return phrase;
@@ -530,8 +526,6 @@ namespace MIScanClient
             System.Resources.ResourceManager objResourceManager = null;
             try
             {
-                string path = GetApplicationDirPath();
-
                 objBinRes = System.Reflection.Assembly.GetCallingAssembly();
                 objResourceManager = new System.Resources.ResourceManager("MIScanClient.CertResource", objBinRes);
                 try

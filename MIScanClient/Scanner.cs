@@ -96,7 +96,7 @@ namespace MIScanClient
                     dtModel.Columns.Add("Model", typeof(string));
                     for (int indexNo = 0; indexNo < MIScan_ConnectedDevices.Count; indexNo++)
                     {
-                        dtModel.Rows.Add(MIScan_ConnectedDevices[indexNo].ToString());
+                        dtModel.Rows.Add(MIScan_ConnectedDevices[indexNo]);
                     }
                     if (dtModel != null && dtModel.Rows.Count > 0)
                     {
@@ -186,7 +186,6 @@ namespace MIScanClient
         public int CaptureIrisData(bool gallery, int timeOut, ref string Error, ref byte[] bitmapBytes, ref int quality)
         {
             int ret = 0;
-            int capTimeout = 6;
             //Get raw image
             IrisData ObjIrisData = new IrisData();
 

@@ -11,10 +11,8 @@ namespace MIScanClient
         /// </summary>
         protected override WebRequest GetWebRequest(Uri uri)
         {
-            int timeoutValue = 60 * 1000;  // (value = 60 seconds)
-            int timeout = timeoutValue;
             WebRequest w = base.GetWebRequest(uri);
-            w.Timeout = timeout;
+            w.Timeout = 60 * 1000;  // (value = 60 seconds)
             return w;
         }
     }

@@ -100,7 +100,7 @@ namespace MIScanClientWinSvc
                     }
                     else
                     {
-                        HostService.WriteLog("StartService: " + error.ToString());
+                        HostService.WriteLog("StartService: " + error);
                     }
                 }
                 catch (Exception ex)

@@ -240,7 +240,7 @@ namespace MIScan_Csharp
         /// </summary>
         public Int32 AutoCapture(out Int32 Qlt, ref IrisData irisData,  Int32 TimeOut = 10000)
         {
-            BRIRATEC_IMAGE_DATA imageData = new BRIRATEC_IMAGE_DATA(); ;
+            BRIRATEC_IMAGE_DATA imageData = new BRIRATEC_IMAGE_DATA();
 
             Int32 res = -1;
 

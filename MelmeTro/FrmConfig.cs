@@ -69,8 +69,7 @@ namespace MelmeTro
 
         public static string GetCertTempPath()
         {
-            string strServer = "";
-            strServer = Application.StartupPath;
+            string strServer = Application.StartupPath;
             if (!strServer.EndsWith("/"))
             {
                 strServer += "/";
@@ -377,8 +376,7 @@ namespace MelmeTro
                             Org.BouncyCastle.X509.X509Certificate bcCert = x509CertificateParser.ReadCertificate(bCert);
 
                             X509Certificate2 NetCertKeyPair = CreatePkcs12(bcCert, ReadAsymmetricKeyParameter(privateKey));
-                            byte[] pfx = NetCertKeyPair.Export(X509ContentType.Pfx, CertPassword);
-                            sslCertPfx = pfx;
+                            sslCertPfx = NetCertKeyPair.Export(X509ContentType.Pfx, CertPassword);
                         }
                         catch (Exception)
                         {
@@ -405,8 +403,7 @@ namespace MelmeTro
                         Org.BouncyCastle.X509.X509Certificate bcCert = x509CertificateParser.ReadCertificate(bCert);
 
                         X509Certificate2 NetCertKeyPair = CreatePkcs12(bcCert, ReadAsymmetricKeyParameter(keyPemString));
-                        byte[] pfx = NetCertKeyPair.Export(X509ContentType.Pfx, CertPassword);
-                        sslCertPfx = pfx;
+                        sslCertPfx = NetCertKeyPair.Export(X509ContentType.Pfx, CertPassword);
                     }
                     else if (cmbSSLFormat.SelectedValue.ToString() == "3")
                     {
@@ -417,12 +414,9 @@ namespace MelmeTro
                         }
 
                         string fileName = lblFileName.Text;
-                        var pfx = File.ReadAllBytes(fileName);
-                        sslCertPfx = pfx;
+                        sslCertPfx = File.ReadAllBytes(fileName);
 
-                        var certPath = fileName;
-                        var certPassword = CertPassword;
-                        var cert = new X509Certificate2(certPath, certPassword, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
+                        var cert = new X509Certificate2(fileName, CertPassword, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
 
                         File.WriteAllBytes(GetCertTempPath() + "server.cer", cert.Export(X509ContentType.Cert));
                     }
