@@ -101,8 +101,8 @@ namespace MIScanClient
         }
 
         /// <summary>
-        /// Port 8035 is hardcoded here, in UnBindSSL and in the URL reservation. All three must
-        /// change together.
+        /// Binds the certificate to SvcMethods.SSLPort, the port that UnBindSSL and the URL
+        /// reservation use too.
         /// </summary>
         private static bool BindSSL()
         {
@@ -119,7 +119,7 @@ namespace MIScanClient
                     process.StartInfo.UseShellExecute = false;
                     process.StartInfo.RedirectStandardOutput = true;
                     process.StartInfo.FileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "netsh.exe");
-                    process.StartInfo.Arguments = string.Format("http add urlacl url=https://+:{0}/ user=Everyone", 8035);
+                    process.StartInfo.Arguments = string.Format("http add urlacl url=https://+:{0}/ user=Everyone", SvcMethods.SSLPort);
                     process.Start();
                     string urlStdOut = process.StandardOutput.ReadToEnd();
                     Console.WriteLine(urlStdOut);
@@ -144,7 +144,7 @@ namespace MIScanClient
                 // expects. The binding refers to the certificate by thumbprint only, so the
                 // matching private key must already be in a machine store.
                 ssl.StartInfo.Arguments = string.Format("http add sslcert ipport=0.0.0.0:{0} certhash={1} appid={{{2}}} clientcertnegotiation=enable",
-                    8035, cert.Thumbprint, "233bb249-37d9-42d0-9179-70d7c05cfbb0");
+                    SvcMethods.SSLPort, cert.Thumbprint, "233bb249-37d9-42d0-9179-70d7c05cfbb0");
                 ssl.Start();
                 string sslStdOut = ssl.StandardOutput.ReadToEnd();
                 Console.WriteLine(sslStdOut);
@@ -181,7 +181,7 @@ namespace MIScanClient
                 process.StartInfo.UseShellExecute = false;
                 process.StartInfo.RedirectStandardOutput = true;
                 process.StartInfo.FileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "netsh.exe");
-                process.StartInfo.Arguments = string.Format("http delete sslcert ipport=0.0.0.0:{0}", 8035);
+                process.StartInfo.Arguments = string.Format("http delete sslcert ipport=0.0.0.0:{0}", SvcMethods.SSLPort);
                 process.Start();
                 string stdOut = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();

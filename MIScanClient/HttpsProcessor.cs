@@ -31,7 +31,7 @@ namespace MIScanClient
             this.socket = s;
             this.httpServer = srv;
             this.VERBS = new string[] { httpVERBS.GET.ToString(), httpVERBS.POST.ToString() };
-            this.URLS = new string[] { "*", "/", "/miscan", "/miscan/info", "/miscan/capture", "/miscan/getimage", "/miscan/uninit" };
+            this.URLS = new string[] { "*", "/", SvcMethods.landing, SvcMethods.info, SvcMethods.capture, SvcMethods.getimage, SvcMethods.uninit };
         }
 
         string[] VERBS = null;

@@ -37,10 +37,10 @@ namespace MIScanClient
 
                 try
                 {
-                    this.listener = new TcpListener(IPAddress.Loopback, 8035);
+                    this.listener = new TcpListener(IPAddress.Loopback, SvcMethods.SSLPort);
                     listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                     this.listener.Start();
-                    _url = "https://" + IPAddress.Loopback.ToString() + ":" + 8035.ToString() + "/";
+                    _url = "https://" + IPAddress.Loopback.ToString() + ":" + SvcMethods.SSLPort.ToString() + "/";
                     info = "Success";
                     ServerStatus(true, Url, info);
                     info = "";
@@ -108,7 +108,7 @@ namespace MIScanClient
                 process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 process.StartInfo.CreateNoWindow = true;
                 process.StartInfo.FileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "netsh.exe");
-                process.StartInfo.Arguments = "http add sslcert ipport=0.0.0.0:" + 8035 + " certhash=" + certificate.Thumbprint + " appid={" + "233bb249-37d9-42d0-9179-70d7c05cfbb0" + "}" + " clientcertnegotiation=enable";
+                process.StartInfo.Arguments = "http add sslcert ipport=0.0.0.0:" + SvcMethods.SSLPort + " certhash=" + certificate.Thumbprint + " appid={" + "233bb249-37d9-42d0-9179-70d7c05cfbb0" + "}" + " clientcertnegotiation=enable";
 
                 process.Start();
                 string output = process.StandardOutput.ReadToEnd();
@@ -139,7 +139,7 @@ namespace MIScanClient
                 process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 process.StartInfo.CreateNoWindow = true;
                 process.StartInfo.FileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "netsh.exe");
-                process.StartInfo.Arguments = "http delete sslcert ipport=0.0.0.0:" + 8035;
+                process.StartInfo.Arguments = "http delete sslcert ipport=0.0.0.0:" + SvcMethods.SSLPort;
 
                 process.Start();
                 string output = process.StandardOutput.ReadToEnd();

@@ -213,7 +213,7 @@ namespace MIScanClient
                                 {
                                     bitmapBytes = BitmapToBytes(imageBitmap);
                                 }
-                                Error = "Success";
+                                Error = Success;
                                 _PipeClientCapture.SendCapturePipe(null, "MantraClientServicePipeCapture", 1000, "Stop");
                             }
                         }
@@ -244,7 +244,7 @@ namespace MIScanClient
             if (ret == 0 && bitmapBytes == null)
                 ret = -1;
             if (ret == 0)
-                Error = "Success";
+                Error = Success;
             else
                 Error = miScan.GetErrDescription(ret);
             return ret;
@@ -275,7 +275,7 @@ namespace MIScanClient
                 ret = GetImage(out bytesImageData, (IMAGE_FORMAT)imgFormat);
                 if (ret == 0)
                 {
-                    Error = "Success";
+                    Error = Success;
                 }
                 else
                 {

@@ -817,11 +817,11 @@ namespace MIScanClient
             {                
                 MIScanResponse respData = new MIScanResponse();
                 MIScanService service = new MIScanService();
-                if (method == "/miscan".ToString())
+                if (method == SvcMethods.landing)
                 {
                     p.WriteLandingResponse();
                 }
-                else if (method == "/miscan/info".ToString())
+                else if (method == SvcMethods.info)
                 {
                     respData = service.info();
                     DataContractJsonSerializer respSerializer = new DataContractJsonSerializer(typeof(MIScanResponse));
@@ -850,11 +850,11 @@ namespace MIScanClient
                 MIScanResponse respData = new MIScanResponse();
                 MIScanService service = new MIScanService();                
 
-                if (method == "/miscan/info".ToString())
+                if (method == SvcMethods.info)
                 {
                     respData = service.info();                    
                 }
-                else if (method == "/miscan/capture".ToString())
+                else if (method == SvcMethods.capture)
                 {
                     MIScanRequest reqData = (MIScanRequest)reqSerializer.ReadObject(inputData);
                     if (reqData != null)
@@ -867,7 +867,7 @@ namespace MIScanClient
                         return;
                     }
                 }
-                else if (method == "/miscan/getimage".ToString())
+                else if (method == SvcMethods.getimage)
                 {
                     MIScanRequest reqData = (MIScanRequest)reqSerializer.ReadObject(inputData);
                     if (reqData != null)
